@@ -1078,7 +1078,7 @@ public sealed partial class DataStorePlugin
             {
                 SQLiteErrorCode status = await GetDatabaseStatusAsync(ct);
 
-                if (status is SQLiteErrorCode.Corrupt or SQLiteErrorCode.NotADatabase)
+                if (status is SQLiteErrorCode.Corrupt or SQLiteErrorCode.NotADb)
                 {
                     _log.Error($"Bad database status ({status})");
                     return false;

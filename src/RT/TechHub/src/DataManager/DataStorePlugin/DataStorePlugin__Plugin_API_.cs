@@ -1,6 +1,5 @@
 using Torritix.Client.Framework.Agent;
 using Torritix.Client.Framework.Common;
-using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
@@ -187,7 +186,7 @@ public sealed partial class DataStorePlugin : DebugExProperty, IDataStorePlugin
 
     /// <inheritdoc />
     public async Task AddUniqueIndexByReferenceAsync(RegisteredObject tableRef, IEnumerable<IDbDataParameter> parameters, bool ignoreThrow, CancellationToken ct)
-        => await AddIndexByReferenceAsync(tableRef, parameters, ignoreThrow ? UniqueIndexBehavior.Ignore : UniqueIndexBehavior.Throw, ct); 
+        => await AddIndexByReferenceAsync(tableRef, parameters, ignoreThrow ? UniqueIndexBehavior.UniqueOnlyIfValuesAreDifferent : UniqueIndexBehavior.UniqueConstraint, ct); 
 
     /// <inheritdoc />
     public async Task AddIndexByReferenceAsync(RegisteredObject tableRef, IEnumerable<IDbDataParameter> parameters, UniqueIndexBehavior uniqueIndexBehavior, CancellationToken ct)
