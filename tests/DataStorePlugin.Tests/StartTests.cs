@@ -33,6 +33,19 @@ public class StartTests : PluginTestBase
         Assert.Equal("Devices", (await waiting).TableName);
     }
 
+    [Fact]
+    public async Task Restart_KeepsTablesAndRows()
+    {
+        var devices = await CreateDevicesAsync("alpha", "beta");
+        int backups = Directory.GetFiles(Folder, "*.bak").Length;
+
+        Restart();
+
+        devices = await Store.CreateTableReferenceAsync("Devices", V1, DeviceSchema, CreationDisposition.OpenExisting, Ct);
+        Assert.Equal(["alpha", "beta"], await DeviceNamesAsync(devices));
+        Assert.Equal(backups, Directory.GetFiles(Folder, "*.bak").Length);
+    }
+
     [Theory]
     [InlineData("insert into \"5600d978-2148-4700-a8a3-a6493afb72e7\" values ('Ghost', '1.0.0.0')")]
     [InlineData("create table Stray (A TEXT)")]

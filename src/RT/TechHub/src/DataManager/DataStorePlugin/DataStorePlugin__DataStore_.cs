@@ -1139,12 +1139,12 @@ public sealed partial class DataStorePlugin
 
             // Get the values of the TableNameColumn field from the RefTableName table
             private IEnumerable<string?>? GetRefTableTableNames(SQLiteConnection connection)
-                => ExecuteReferenceTableQuery(connection, $"");
+                => ExecuteReferenceTableQuery(connection, $"Select \"{RefTableNameColumn}\" from \"{RefTableName}\"");
 
             // Get the values of the name column for all tables except the ones that start with "sqlite_"
             private IEnumerable<string?>? GetActualTableTableNames(SQLiteConnection connection)
                 => ExecuteReferenceTableQuery(
-                    connection, $"");
+                    connection, $"Select name from 'sqlite_schema' Where type = 'table' And substr(name, 1, 7) <> 'sqlite_'");
 
             private IEnumerable<string?>? ExecuteReferenceTableQuery(SQLiteConnection connection, string command)
             {
