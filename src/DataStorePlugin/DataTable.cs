@@ -401,7 +401,7 @@ namespace Torritix.TechHub.DataManager
             {
                 if (conditionParameters != null && conditionOperation != null)
                 {
-                    var conditionClause = conditionParameters.FormatParametersAndValues(conjunctiveOperator);
+                    var conditionClause = conditionParameters.FormatParametersAndValues(conjunctiveOperator, conditionOperation);
                     commandText = $"delete from \"{TableName}\" where {id.ParameterName} {operation} '{id.Value}' {conjunctiveOperator} {conditionClause}";
                                         
                 }

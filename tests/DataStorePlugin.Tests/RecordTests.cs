@@ -112,8 +112,10 @@ public class RecordTests : PluginTestBase
         var devices = await CreateDevicesAsync("alpha", "beta", "gamma", "delta");
 
         Assert.Equal(1, await Store.DeleteRecordByReferenceAsync(devices, await Param("Id", 4, DbType.Int32), "=", null, null, null, Ct));
+        Assert.Equal(2, await Store.DeleteRecordByReferenceAsync(devices, await Param("Id", 1, DbType.Int32), ">=",
+            [await Param("Name", "beta")], "<>", "AND", Ct));
 
-        Assert.Equal(["alpha", "beta", "gamma"], await DeviceNamesAsync(devices));
+        Assert.Equal(["beta"], await DeviceNamesAsync(devices));
     }
 
     [Fact]
