@@ -65,6 +65,17 @@ public class StartTests : PluginTestBase
     }
 
     [Fact]
+    public async Task Restart_MakesACorruptDatabaseAnew()
+    {
+        byte[] garbage = new byte[8192];
+        Array.Fill(garbage, (byte)'x');
+
+        Restart(() => File.WriteAllBytes(DatabaseFile, garbage));
+
+        Assert.Equal(["alpha"], await DeviceNamesAsync(await CreateDevicesAsync("alpha")));
+    }
+
+    [Fact]
     public void Start_RemovesAnUntrustedDatabasePath()
     {
         // a folder that others may write to is deleted with what it holds

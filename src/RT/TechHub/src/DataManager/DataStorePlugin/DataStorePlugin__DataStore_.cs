@@ -974,6 +974,7 @@ public sealed partial class DataStorePlugin
                 catch (Exception ex)
                 {
                     _log.Error($"Failed to check database integrity.").Trace(ex);
+                    if (ex is SQLiteException sqliteException) return sqliteException.ResultCode;
                 }
 
                 return connection.ResultCode();
