@@ -2,6 +2,7 @@
 // every line goes to standard error as "LEVEL [id] message".
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using Torritix.TechHub.Sdk.Common.Utilities;
 
 namespace Torritix.TechHub.Sdk.Common.Utilities.Logging
 {
@@ -77,8 +78,5 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Logging
         }
     }
 
-    public sealed class TraceExit(Action onExit) : IDisposable
-    {
-        public void Dispose() => onExit();
-    }
+    public sealed class TraceExit(Action onExit) : Disposable(onExit);
 }

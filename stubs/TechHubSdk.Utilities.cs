@@ -26,7 +26,7 @@ namespace Torritix.TechHub.Sdk.Common.Utilities
     }
 
     /// <summary>Runs an action when disposed.</summary>
-    public sealed class Disposable(Action onDispose) : IDisposable
+    public class Disposable(Action onDispose) : IDisposable
     {
         public void Dispose() => onDispose();
     }
