@@ -49,6 +49,7 @@ public class StartTests : PluginTestBase
     [Theory]
     [InlineData("insert into \"5600d978-2148-4700-a8a3-a6493afb72e7\" values ('Ghost', '1.0.0.0')")]
     [InlineData("create table Stray (A TEXT)")]
+    [InlineData("pragma writable_schema = on; update sqlite_schema set sql = replace(sql, '\"Seen\" TEXT', '\"Seen\" TEXT Not Null') where name = 'Devices'")]
     public async Task Restart_RemakesADatabaseWhoseReferenceTableDisagreesWithItsTables(string change)
     {
         await CreateDevicesAsync("alpha");

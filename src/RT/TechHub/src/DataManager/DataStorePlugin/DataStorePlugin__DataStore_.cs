@@ -946,6 +946,7 @@ public sealed partial class DataStorePlugin
             {
                 using SQLiteConnection connection = new(_connectionString);
                 using Disposable _ = new(() => SQLiteConnection.ClearAllPools());
+                SQLiteErrorCode? status = null;
 
                 try
                 {
@@ -968,6 +969,7 @@ public sealed partial class DataStorePlugin
                         }
 
                         _log.Error($"Database integrity check failed, status: {result}, resultCode: {connection.ResultCode()}");
+                        status = SQLiteErrorCode.Corrupt;
                     }
 
                 }
@@ -977,7 +979,7 @@ public sealed partial class DataStorePlugin
                     if (ex is SQLiteException sqliteException) return sqliteException.ResultCode;
                 }
 
-                return connection.ResultCode();
+                return status ?? connection.ResultCode();
             }
 
             private void SetAccessRules(string path)
