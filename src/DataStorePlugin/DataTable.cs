@@ -402,7 +402,9 @@ namespace Torritix.TechHub.DataManager
                 if (conditionParameters != null && conditionOperation != null)
                 {
                     var conditionClause = conditionParameters.FormatParametersAndValues(conjunctiveOperator, conditionOperation);
-                    commandText = $"delete from \"{TableName}\" where {id.ParameterName} {operation} '{id.Value}' {conjunctiveOperator} {conditionClause}";
+                    commandText = id != null && operation != null
+                        ? $"delete from \"{TableName}\" where {id.ParameterName} {operation} '{id.Value}' {conjunctiveOperator} {conditionClause}"
+                        : $"delete from \"{TableName}\" where {conditionClause}";
                                         
                 }
                 else if (id != null && operation != null)

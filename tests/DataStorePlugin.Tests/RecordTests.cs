@@ -109,9 +109,10 @@ public class RecordTests : PluginTestBase
     [Fact]
     public async Task DeleteRecord_RemovesTheRowsThatMeetItsClauses()
     {
-        var devices = await CreateDevicesAsync("alpha", "beta", "gamma", "delta");
+        var devices = await CreateDevicesAsync("alpha", "beta", "gamma", "delta", "epsilon");
 
         Assert.Equal(1, await Store.DeleteRecordByReferenceAsync(devices, await Param("Id", 4, DbType.Int32), "=", null, null, null, Ct));
+        Assert.Equal(1, await Store.DeleteRecordByReferenceAsync(devices, null, null, [await Param("Name", "epsilon")], "=", "AND", Ct));
         Assert.Equal(2, await Store.DeleteRecordByReferenceAsync(devices, await Param("Id", 1, DbType.Int32), ">=",
             [await Param("Name", "beta")], "<>", "AND", Ct));
 
