@@ -86,7 +86,7 @@ namespace Torritix.TechHub.DataManager
             try
             {
                 IEnumerable<string> fields = parameters.Select(p => SQLiteHelper.Canonicalize(p.ParameterName));
-                var indexName = string.Join("_", fields);                
+                var indexName = string.Join("_", fields.Prepend(TableName));                
                 
                 using (var connection = await GetConnectionAsync(ct))
                 {

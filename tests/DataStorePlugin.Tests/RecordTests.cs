@@ -133,6 +133,13 @@ public class RecordTests : PluginTestBase
         Assert.Equal(0, await Store.CreateRecordByReferenceAsync(owners,
             [await Param("DeviceId", 2, DbType.Int32), await Param("Owner", "ann")], Ct));
         Assert.Equal(["ann"], Column(await Store.ReadRecordByReferenceAsync(owners, null, null, Ct), "Owner"));
+
+        // an index on the same column of another table is that table's own
+        var spares = await Store.CreateTableReferenceAsync("Spares", V1, DeviceSchema, CreationDisposition.OpenOrCreate, Ct);
+        await Store.AddIndexByReferenceAsync(spares, [await Param("Name", "")], UniqueIndexBehavior.UniqueConstraint, Ct);
+        await Store.CreateRecordByReferenceAsync(spares, [await Param("Id", 1, DbType.Int32), await Param("Name", "alpha")], Ct);
+        await Assert.ThrowsAsync<DataStoreException>(async () => await Store.CreateRecordByReferenceAsync(spares,
+            [await Param("Id", 2, DbType.Int32), await Param("Name", "alpha")], Ct));
     }
 
     [Fact]
