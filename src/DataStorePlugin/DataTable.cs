@@ -266,7 +266,7 @@ namespace Torritix.TechHub.DataManager
                             throw new ArgumentException($"{field} (\"{value}\") does not match the expected format (\"{DB_EPOCH_FORMAT}\")");
                         }
 
-                        p.Value = value is string ? value : ((DateTimeOffset)value).ToString(DB_EPOCH_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
+                        p.Value = value is string ? value : ((DateTimeOffset)value).UtcDateTime.ToString(DB_EPOCH_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
                         p.DbType = DbType.String;
                         continue;
                     }

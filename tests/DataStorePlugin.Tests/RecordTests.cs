@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.SQLite;
 using Torritix.Client.Framework.Common;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
 using Torritix.TechHub.Sdk.Exceptions.DataManager;
@@ -41,6 +42,12 @@ public class RecordTests : PluginTestBase
         DataRow row = (await Store.ReadRecordByReferenceAsync(devices, null, null, Ct)).Tables[0].Rows[0];
         Assert.Equal((7L, "O'Brien"), ((long)row["Id"], (string)row["Name"]));
         Assert.Equal(seen, await Store.ParseDateTimeDbFormatAsync((string)row["Seen"], Ct));
+
+        // a caller's own parameter may carry the DateTimeOffset itself, with another offset
+        await Store.CreateRecordByReferenceAsync(devices, [await Param("Id", 8, DbType.Int32), await Param("Name", "x"),
+            new SQLiteParameter("Seen", DbType.DateTimeOffset) { Value = seen.ToOffset(TimeSpan.FromHours(2)) }], Ct);
+        var stamped = await Store.ReadRecordByReferenceAsync(devices, [await Condition("Id", "=", 8, DbType.Int32)], null, Ct);
+        Assert.Equal(seen, await Store.ParseDateTimeDbFormatAsync(Column(stamped, "Seen")[0], Ct));
     }
 
     [Fact]
