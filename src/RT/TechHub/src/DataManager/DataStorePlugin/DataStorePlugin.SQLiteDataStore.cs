@@ -145,7 +145,7 @@ public sealed partial class DataStorePlugin
             /// </summary>
             /// <param name="dataSource">the path of the database file</param>
             /// <param name="version">the version of the SQLite library to use</param>
-            /// <param name="log">he <see cref="IDtpLog" />interface for logging</param>
+            /// <param name="log">the <see cref="IDtpLog" /> interface for logging</param>
             public SQLiteDataStore(string dataSource, int version, IDtpLog log) : base(log)
             {
                 _log = log;
@@ -194,8 +194,8 @@ public sealed partial class DataStorePlugin
                     {
                         //If we select some tables which exist from an old DB version and try to create/open them, cannot find these tables in the current Reference Table, so we have to remove them firstly based on the condition
                         //If we drop all tables of an old version DB and then create the new version DB, will not run into this case
-                        bool IsRefTable = (tableName == RefTableName);
-                        if (IsRefTable || (table.TableVersion == tableVersion && await IsSchemaIdenticalAsync(tableName, tableSchema, ct)))
+                        bool isRefTable = tableName == RefTableName;
+                        if (isRefTable || (table.TableVersion == tableVersion && await IsSchemaIdenticalAsync(tableName, tableSchema, ct)))
                         {
                             return await OpenTableAsync(tableName, tableVersion, tableSchema, ct);
                         }
@@ -551,8 +551,8 @@ public sealed partial class DataStorePlugin
                 //Table reference doesn't contain the reference table, from which, are getting the details for opening the table.
                 if (tableName.Equals(RefTableName))
                 {
-                    var refTable = new VersionInfo(0, 0, 0, 1);
-                    return new DataTable(tableName, refTable, _connectionString, _log);
+                    var refTableVersion = new VersionInfo(0, 0, 0, 1);
+                    return new DataTable(tableName, refTableVersion, _connectionString, _log);
                 }
 
                 try
@@ -581,14 +581,14 @@ public sealed partial class DataStorePlugin
                             if (dataRow.Field<string>(RefTableNameColumn)!.Equals(tableName)) // table exists
                             {
                                 string? versionString = dataRow.Field<string>(RefTableVersionColumn);
-                                string[]? versionPaths = versionString?.Split(".");
-                                if (versionPaths == null)
+                                string[]? versionParts = versionString?.Split(".");
+                                if (versionParts == null)
                                 {
                                     throw new DataStoreException("Version present in database shouldn't be null");
                                 }
 
-                                version = new(UInt32.Parse(versionPaths[0]), UInt32.Parse(versionPaths[1]),
-                                    UInt32.Parse(versionPaths[2]), UInt32.Parse(versionPaths[3]));
+                                version = new(UInt32.Parse(versionParts[0]), UInt32.Parse(versionParts[1]),
+                                    UInt32.Parse(versionParts[2]), UInt32.Parse(versionParts[3]));
 
                                 _log.Trace($"Table {tableName} already exists with version: {versionString}");
                                 return new DataTable(tableName, version, _connectionString, _log);
@@ -1102,28 +1102,28 @@ public sealed partial class DataStorePlugin
                         return false;
                     }
 
-                    var dbTableNames = GetRefTableTableNames(connection);  
-                    if (dbTableNames is null)
+                    var referencedTableNames = GetRefTableTableNames(connection);  
+                    if (referencedTableNames is null)
                     {
                         _log.Error("Empty Reference Table");
                         return false;
                     }
 
-                    var refTableNames = GetActualTableTableNames(connection);  
-                    if (refTableNames is null)
+                    var actualTableNames = GetActualTableNames(connection);  
+                    if (actualTableNames is null)
                     {
                         _log.Error("The Reference Table is the only table in the DB");
                         return false;
                     }
 
-                    string? name = refTableNames.Except(dbTableNames).Single();
+                    string? name = actualTableNames.Except(referencedTableNames).Single();
                     if (string.CompareOrdinal(name, RefTableName) != 0)
                     {
                         _log.Error($"Unexpected {name} table in DB ");
                         return false;
                     }
 
-                    if (dbTableNames.Except(refTableNames).Any())
+                    if (referencedTableNames.Except(actualTableNames).Any())
                     {
                         _log.Error("One or more unexpected tables in Reference Table");
                         return false;
@@ -1145,7 +1145,7 @@ public sealed partial class DataStorePlugin
                 => ExecuteReferenceTableQuery(connection, $"Select \"{RefTableNameColumn}\" from \"{RefTableName}\"");
 
             // Get the values of the name column for all tables except the ones that start with "sqlite_"
-            private IEnumerable<string?>? GetActualTableTableNames(SQLiteConnection connection)
+            private IEnumerable<string?>? GetActualTableNames(SQLiteConnection connection)
                 => ExecuteReferenceTableQuery(
                     connection, $"Select name from 'sqlite_schema' Where type = 'table' And substr(name, 1, 7) <> 'sqlite_'");
 
