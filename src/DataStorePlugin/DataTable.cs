@@ -120,7 +120,6 @@ namespace Torritix.TechHub.DataManager
                 using (SQLiteConnection connection = await GetConnectionAsync(cancellationToken))
                 {
                     Log?.Debug("Creating new record in table: {TableName}", TableName);
-                    var otherTables = new List<string>();
                     foreach (var parameter in parameters)
                     {
                         if (parameter.DbType == DbType.Object)
@@ -261,7 +260,7 @@ namespace Torritix.TechHub.DataManager
 
                     if (dbtype == DbType.DateTimeOffset)
                     {
-                        if (value is string && !IsValid((string)value))
+                        if (value is string text && !IsValid(text))
                         {
                             throw new ArgumentException($"{field} (\"{value}\") does not match the expected format (\"{DB_EPOCH_FORMAT}\")");
                         }
@@ -310,9 +309,9 @@ namespace Torritix.TechHub.DataManager
                 }
             }
 
-            bool IsValid(string fi)
+            bool IsValid(string dateTimeString)
             {
-                return DateTimeOffset.TryParseExact(fi, DB_EPOCH_FORMAT, null, System.Globalization.DateTimeStyles.AssumeUniversal, out _);
+                return DateTimeOffset.TryParseExact(dateTimeString, DB_EPOCH_FORMAT, null, System.Globalization.DateTimeStyles.AssumeUniversal, out _);
             }
         }
 

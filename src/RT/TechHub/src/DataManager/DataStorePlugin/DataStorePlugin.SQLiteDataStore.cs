@@ -574,7 +574,7 @@ public sealed partial class DataStorePlugin
                             return null;
                         }
 
-                        foreach (DataRow dataRow in dataTable.Rows.Cast<DataRow>())
+                        foreach (DataRow dataRow in dataTable.Rows)
                         {
                             // By default VersionInfo table is initialized with 0.0.0.1
                             VersionInfo version = new(0, 0, 0, 1);
@@ -647,7 +647,7 @@ public sealed partial class DataStorePlugin
                         return false;
 
                     // Adding this to validate that the requested table should exists for all the cases of CreationDisposition (OpenOrcreate, CreateAlways,TruncateExisting ..)
-                    foreach (DataRow dr in dataSet.Tables[0].Rows.Cast<DataRow>())
+                    foreach (DataRow dr in dataSet.Tables[0].Rows)
                     {
                         string dbTableName = dr.Field<string>("name")!;
                         if(dbTableName.Equals(tableName) || (dbTableName.Equals(RefTableName) && RefTableName.Equals(tableName)))
