@@ -785,7 +785,7 @@ public sealed partial class DataStorePlugin
                         return false;
                     }
 
-                    IEnumerable<string> uniqueColumns = tableSchema.Where(c => c.Constraint == ColumnConstraint.Unique)
+                    IEnumerable<string> uniqueColumns = tableSchema.Where(c => c.Constraint is ColumnConstraint.Unique or ColumnConstraint.NotNullUnique)
                         .Select(c => c.Name);
                     if (uniqueColumns.Any())
                     {
