@@ -843,9 +843,10 @@ public sealed partial class DataStorePlugin
                 command.Parameters.AddWithValue("@tableName", tableName);
                 using DbDataReader reader = await command.ExecuteReaderAsync();
                 List<string> uniqueIndexes = new();
-                while (await reader.ReadAsync() && reader.GetInt32("unique") == 1 &&
-                       reader.GetString("origin") == "u") // c.f. https://www.sqlite.org/pragma.html#pragma_table_info:~:text=U%20indicates%20an%20index%20created%20using%20a%20UNIQUE%20constraint%2C%20meaning%20that%20sqlite_autoindex_VVV%20was%20created%20when%20the%20index%20containing%20this%20origin%20value%20was%20created
-                    uniqueIndexes.Add(reader.GetString("name"));
+                while (await reader.ReadAsync())
+                    if (reader.GetInt32("unique") == 1 &&
+                        reader.GetString("origin") == "u") // c.f. https://www.sqlite.org/pragma.html#pragma_table_info:~:text=U%20indicates%20an%20index%20created%20using%20a%20UNIQUE%20constraint%2C%20meaning%20that%20sqlite_autoindex_VVV%20was%20created%20when%20the%20index%20containing%20this%20origin%20value%20was%20created
+                        uniqueIndexes.Add(reader.GetString("name"));
                 return uniqueIndexes;
             }
 
