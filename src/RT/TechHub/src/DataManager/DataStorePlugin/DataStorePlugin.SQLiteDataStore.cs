@@ -802,7 +802,7 @@ public sealed partial class DataStorePlugin
                     _log.Verbose($"{tableName} schema is correct.");
                     return true;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not SQLiteException)
                 {
                     _log.Error(ex);
                     return false;
