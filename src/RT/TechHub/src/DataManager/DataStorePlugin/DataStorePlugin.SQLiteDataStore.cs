@@ -262,7 +262,8 @@ public sealed partial class DataStorePlugin
                     catch (Exception ex)
                     {
                         _log.Error("Failed to delete table " + table.TableName).Debug(ex);
-                        await transaction.RollbackAsync(ct);
+                        if (transaction.Connection is not null) // not committed yet
+                            await transaction.RollbackAsync(ct);
                         throw;
                     }
                 }
@@ -889,7 +890,8 @@ public sealed partial class DataStorePlugin
                 catch (Exception ex)
                 {
                     _log.Error($"Failed to create {tableName}").Debug(ex);
-                    await transaction.RollbackAsync(ct);
+                    if (transaction.Connection is not null) // not committed yet
+                        await transaction.RollbackAsync(ct);
                     throw;
                 }
             }
