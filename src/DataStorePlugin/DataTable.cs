@@ -304,7 +304,7 @@ namespace Torritix.TechHub.DataManager
                 }
                 catch (Exception ex)
                 {
-                    Log.Error($"Failed to fill parameter {field}: {ex}").Debug($"Value: {field}, DbType: {dbtype}");
+                    Log.Error($"Failed to fill parameter {field}: {ex}").Debug($"Value: {value}, DbType: {dbtype}");
                     throw;
                 }
             }
