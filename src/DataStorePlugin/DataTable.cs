@@ -327,7 +327,15 @@ namespace Torritix.TechHub.DataManager
             SQLiteCommand command = (SQLiteCommand)CreateCommand(connection, sqlCommand);
             DataReader reader = new DataReader(connection, command);
 
-            return await reader.ExecuteReaderAsync(cancellationToken);
+            try
+            {
+                return await reader.ExecuteReaderAsync(cancellationToken);
+            }
+            catch
+            {
+                reader.Dispose();
+                throw;
+            }
         }
 
         public async Task<int> UpdateRecordAsync(IDbDataParameter id, IEnumerable<IDbDataParameter> updateParameters, CancellationToken cancellationToken)
